@@ -1,0 +1,54 @@
+/*
+ * Receives audio endpoint events from the enumerator that registered it. A default-device change
+ * is looked up through MainClass.ResolveOutputDeviceById and, if that finds a device, passed on
+ * with MainClass.SendGlOdevChanged. Every other event is only written to standard error.
+ */
+using System;
+using Microsoft.Win32;
+using NAudio.CoreAudioApi;
+using NAudio.CoreAudioApi.Interfaces;
+using IMMNotificationClient = NAudio.CoreAudioApi.Interfaces.IMMNotificationClient;
+
+namespace IxraTor
+{
+    internal class NotificationClientImplementation : IMMNotificationClient
+    {
+        void IMMNotificationClient.OnDefaultDeviceChanged(DataFlow flow, Role role, string defaultDeviceId)
+        {
+            // The flow and role arguments are ignored, so a default change for capture or render,
+            // in any role, goes through this same lookup.
+            MMDevice am = MainClass.ResolveOutputDeviceById(defaultDeviceId);
+            // On a null result the id is only logged and nothing is sent on for that change.
+            if (am != null)
+            {
+                Console.Error.WriteLine("OnDefaultDeviceChanged: defaultDeviceId=" + defaultDeviceId + ", name=" + am.DeviceFriendlyName);
+                MainClass.SendGlOdevChanged(am);
+            } else
+            {
+                Console.Error.WriteLine("OnDefaultDeviceChanged: could not resolve defaultDeviceId=" + defaultDeviceId + ".");
+            }
+        }
+
+        void IMMNotificationClient.OnDeviceAdded(string pwstrDeviceId)
+        {
+            Console.Error.WriteLine("OnDeviceAdded: pwstrDeviceId=" + pwstrDeviceId);
+        }
+
+        void IMMNotificationClient.OnDeviceRemoved(string deviceId)
+        {
+            Console.Error.WriteLine("OnDeviceRemoved: deviceId=" + deviceId);
+        }
+
+        void IMMNotificationClient.OnDeviceStateChanged(string deviceId, DeviceState newState)
+        {
+            Console.Error.WriteLine("OnDeviceStateChanged: deviceId=" + deviceId + ", newState=" + newState.ToString());
+        }
+
+        void IMMNotificationClient.OnPropertyValueChanged(string pwstrDeviceId, PropertyKey key)
+        {
+            Console.Error.WriteLine("OnPropertyValueChanged: pwstrDeviceId=" + pwstrDeviceId + ", key=" + key.ToString());
+        }
+    }
+
+
+}
