@@ -36,8 +36,9 @@ namespace NAudio.CoreAudioApi
         // Moves the '*' of the endpoint's flow to it and writes the file back whole.
         internal static void SetDefault(string id)
         {
-            var flow = ReadAll().First(d => d.ID == id).DataFlow;
-            var lines = File.ReadAllLines(FilePath).Select(line =>
+            var lines = File.ReadAllLines(FilePath);
+            var flow = lines.Select(Parse).First(d => d?.ID == id).DataFlow;
+            lines = lines.Select(line =>
             {
                 var d = Parse(line);
                 if (d == null || d.DataFlow != flow) return line;
