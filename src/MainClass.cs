@@ -99,8 +99,8 @@ internal class MainClass
             playbackDevices = devEnum.EnumerateAudioEndPoints(DataFlow.All, DeviceState.Active);
         }
         catch { throw new Exception("Failed to create the collection of all enabled MMDevice using MMDeviceEnumerator"); }
-        MMDevice odev = devEnum.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia);
-        MMDevice iodev = devEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+        MMDevice odev = devEnum.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia) ? devEnum.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia) : null;
+        MMDevice iodev = devEnum.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia) ? devEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia) : null;
         
         dynamic response = new JObject();
         dynamic list = new JArray();
@@ -113,8 +113,8 @@ internal class MainClass
             el.label = dev.FriendlyName;
             el.isInput = dev.DataFlow == DataFlow.All || dev.DataFlow == DataFlow.Capture;
             el.isOutput = dev.DataFlow == DataFlow.All || dev.DataFlow == DataFlow.Render;
-            el.isDefaultInput = dev.ID == odev.ID;
-            el.isDefaultOutput = dev.ID == iodev.ID;
+            el.isDefaultInput = dev.ID == odev?.ID;
+            el.isDefaultOutput = dev.ID == iodev?.ID;
             list.Add(el);
         }
         response.opcode = "get-device-list-result";

@@ -74,6 +74,9 @@ namespace NAudio.CoreAudioApi
         public MMDevice GetDefaultAudioEndpoint(DataFlow dataFlow, Role role) =>
             MMDevice.ReadAll().First(d => d.DataFlow == dataFlow && d.IsDefault);
 
+        public bool HasDefaultAudioEndpoint(DataFlow dataFlow, Role role) =>
+            MMDevice.ReadAll().Any(d => d.DataFlow == dataFlow && d.IsDefault);
+
         public int RegisterEndpointNotificationCallback(IMMNotificationClient client)
         {
             lock (Clients)

@@ -73,6 +73,9 @@ public class BridgeTests : IDisposable
         Assert.Equal("get-device-list-result", (string)answer["opcode"]);
         Assert.Equal(new[] { "spk spk Speakers False True False True", "hp hp Headphones False True False False",
             "mic mic Microphone True False True False" }, answer["list"].Select(Flat));
+        Rewrite(file, "spk|Render|Active|*|Speakers|Onboard\nmic|Capture|Unplugged||Microphone|Onboard\n");
+        Send("{'opcode':'get-device-list'}");
+        Assert.Equal("spk spk Speakers False True False True", Flat(Answer()["list"].Single()));
     }
 
     [Fact]
