@@ -55,6 +55,7 @@ internal class MainClass
                 Console.Error.WriteLine(String.Concat("ERROR: An exception occurred while processing request for ", $"line='{line}'; message='{e.Message}'."));
             }
         }
+        GC.KeepAlive(prog);
     }
     public static void GetOutputDevices()
     {
