@@ -1,7 +1,8 @@
 /*
  * Receives audio endpoint events from the enumerator that registered it. A default-device change
- * is looked up through MainClass.ResolveOutputDeviceById and, if that finds a device, passed on
- * with MainClass.SendGlOdevChanged. Every other event is only written to standard error.
+ * for the multimedia role is looked up through MainClass.ResolveOutputDeviceById and, if that
+ * finds a device, passed on with MainClass.SendGlOdevChanged. Every other event is only written
+ * to standard error.
  */
 using System;
 using Microsoft.Win32;
@@ -15,8 +16,9 @@ namespace IxraTor
     {
         void IMMNotificationClient.OnDefaultDeviceChanged(DataFlow flow, Role role, string defaultDeviceId)
         {
-            // The flow and role arguments are ignored, so a default change for capture or render,
-            // in any role, goes through this same lookup.
+            // Only the multimedia role is passed on; the flow argument is ignored, so a default
+            // change for capture or render goes through this same lookup.
+            if (role != Role.Multimedia) return;
             MMDevice am = MainClass.ResolveOutputDeviceById(defaultDeviceId);
             // On a null result the id is only logged and nothing is sent on for that change.
             if (am != null)
