@@ -88,7 +88,8 @@ internal class MainClass
         {
             CoreAudioApi.PolicyConfigClient client = new CoreAudioApi.PolicyConfigClient();
             Console.Error.WriteLine("Calling SetDefaultEndpoint('" + odev.ID + "'.");
-            client.SetDefaultEndpoint(odev.ID, Role.Multimedia);
+            foreach (Role role in Enum.GetValues(typeof(Role)))
+                client.SetDefaultEndpoint(odev.ID, role);
         }
     }
     public static void GetDeviceList()
