@@ -5,10 +5,8 @@
  * to standard error.
  */
 using System;
-using Microsoft.Win32;
 using NAudio.CoreAudioApi;
 using NAudio.CoreAudioApi.Interfaces;
-using IMMNotificationClient = NAudio.CoreAudioApi.Interfaces.IMMNotificationClient;
 
 namespace IxraTor
 {

@@ -4,11 +4,8 @@
  * exists. The two public methods forward further register and unregister calls to that same
  * enumerator and return its result code unchanged.
  */
-using Newtonsoft.Json.Linq;
 using NAudio.CoreAudioApi;
 using NAudio.CoreAudioApi.Interfaces;
-using System.Drawing.Imaging;
-using static System.Net.Mime.MediaTypeNames;
 
 namespace IxraTor
 {
