@@ -12,7 +12,6 @@ namespace IxraTor
     public class Program
     {
         NotificationClientImplementation notificationClient;
-        IMMNotificationClient notifyClient;
         /// <summary>
         /// Used by the constructor and both wrappers, so every callback registered here goes to one
         /// enumerator.
@@ -22,9 +21,7 @@ namespace IxraTor
         public Program()
         {
             notificationClient = new NotificationClientImplementation();
-            // Both fields hold the same object.
-            notifyClient = notificationClient;
-            deviceEnum.RegisterEndpointNotificationCallback(notifyClient);
+            deviceEnum.RegisterEndpointNotificationCallback(notificationClient);
         }
 
         // Call RegisterEndpointNotificationCallback on the internal MMDeviceEnumerator.
