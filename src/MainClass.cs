@@ -66,18 +66,18 @@ internal class MainClass
     public static void SetOutputDevice(string deviceId)
     {
         var devEnum = new MMDeviceEnumerator();
-        MMDeviceCollection playbackDevices = null;
+        MMDeviceCollection devices = null;
         try
         {
-            playbackDevices = devEnum.EnumerateAudioEndPoints(DataFlow.All, DeviceState.Active);
+            devices = devEnum.EnumerateAudioEndPoints(DataFlow.All, DeviceState.Active);
         }
         catch { throw new Exception("Failed to create the collection of all enabled MMDevice using MMDeviceEnumerator"); }
         MMDevice odev = null;
-        for (int i = 0; i < playbackDevices.Count; i++)
+        for (int i = 0; i < devices.Count; i++)
         {
-            if (playbackDevices[i].ID == deviceId)
+            if (devices[i].ID == deviceId)
             {
-                odev = playbackDevices[i];
+                odev = devices[i];
             }
         }
         if (odev == null)
@@ -95,28 +95,28 @@ internal class MainClass
     public static void GetDeviceList()
     {
         var devEnum = new MMDeviceEnumerator();
-        MMDeviceCollection playbackDevices = null;
+        MMDeviceCollection devices = null;
         try
         {
-            playbackDevices = devEnum.EnumerateAudioEndPoints(DataFlow.All, DeviceState.Active);
+            devices = devEnum.EnumerateAudioEndPoints(DataFlow.All, DeviceState.Active);
         }
         catch { throw new Exception("Failed to create the collection of all enabled MMDevice using MMDeviceEnumerator"); }
-        MMDevice odev = devEnum.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia) ? devEnum.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia) : null;
-        MMDevice iodev = devEnum.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia) ? devEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia) : null;
+        MMDevice idev = devEnum.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia) ? devEnum.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia) : null;
+        MMDevice odev = devEnum.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia) ? devEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia) : null;
         
         dynamic response = new JObject();
         dynamic list = new JArray();
-        for (int i = 0; i < playbackDevices.Count; i++)
+        for (int i = 0; i < devices.Count; i++)
         {
-            var dev = playbackDevices[i];
+            var dev = devices[i];
             dynamic el = new JObject();
             el.deviceId = dev.ID;
             el.deviceUid = dev.ID;
             el.label = dev.FriendlyName;
             el.isInput = dev.DataFlow == DataFlow.All || dev.DataFlow == DataFlow.Capture;
             el.isOutput = dev.DataFlow == DataFlow.All || dev.DataFlow == DataFlow.Render;
-            el.isDefaultInput = dev.ID == odev?.ID;
-            el.isDefaultOutput = dev.ID == iodev?.ID;
+            el.isDefaultInput = dev.ID == idev?.ID;
+            el.isDefaultOutput = dev.ID == odev?.ID;
             list.Add(el);
         }
         response.opcode = "get-device-list-result";
@@ -160,14 +160,14 @@ internal class MainClass
     {
         dynamic response = new JObject();
         dynamic list = new JArray();
-        foreach (var x in Screen.AllScreens)
+        foreach (var screen in Screen.AllScreens)
         {
-            dynamic dsi = new JObject();
-            dsi.x = x.Bounds.X;
-            dsi.y = x.Bounds.Y;
-            dsi.width = x.Bounds.Width;
-            dsi.height = x.Bounds.Height;
-            list.Add(dsi);
+            dynamic display = new JObject();
+            display.x = screen.Bounds.X;
+            display.y = screen.Bounds.Y;
+            display.width = screen.Bounds.Width;
+            display.height = screen.Bounds.Height;
+            list.Add(display);
         }
         response.opcode = "get-all-displays-result";
         response.list = list;

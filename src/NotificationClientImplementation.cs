@@ -17,12 +17,12 @@ namespace IxraTor
             // Only the multimedia role is passed on; the flow argument is ignored, so a default
             // change for capture or render goes through this same lookup.
             if (role != Role.Multimedia) return;
-            MMDevice am = MainClass.ResolveOutputDeviceById(defaultDeviceId);
+            MMDevice odev = MainClass.ResolveOutputDeviceById(defaultDeviceId);
             // On a null result the id is only logged and nothing is sent on for that change.
-            if (am != null)
+            if (odev != null)
             {
-                Console.Error.WriteLine("OnDefaultDeviceChanged: defaultDeviceId=" + defaultDeviceId + ", name=" + am.DeviceFriendlyName);
-                MainClass.SendGlOdevChanged(am);
+                Console.Error.WriteLine("OnDefaultDeviceChanged: defaultDeviceId=" + defaultDeviceId + ", name=" + odev.DeviceFriendlyName);
+                MainClass.SendGlOdevChanged(odev);
             } else
             {
                 Console.Error.WriteLine("OnDefaultDeviceChanged: could not resolve defaultDeviceId=" + defaultDeviceId + ".");
