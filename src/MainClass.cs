@@ -28,7 +28,7 @@ internal class MainClass
                 req = JObject.Parse(line);
             } catch (System.Exception pe)
             {
-                Console.Error.WriteLine(String.Concat("An error occurred while parsing ", $"line='{line}'; message='{pe.Message}'."));
+                Console.Error.WriteLine($"An error occurred while parsing line='{line}'; message='{pe.Message}'.");
                 continue;
             }
             try
@@ -52,7 +52,7 @@ internal class MainClass
                 }
             } catch (System.Exception e)
             {
-                Console.Error.WriteLine(String.Concat("ERROR: An exception occurred while processing request for ", $"line='{line}'; message='{e.Message}'."));
+                Console.Error.WriteLine($"ERROR: An exception occurred while processing request for line='{line}'; message='{e.Message}'.");
             }
         }
         GC.KeepAlive(prog);
